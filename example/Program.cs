@@ -64,8 +64,10 @@ void Menu()
     if (mode == "ui") Slots.LockedCells.Add((0, 1));
     Console.WriteLine("\nTalmeVik UI's menu:");
     foreach (var addon in LanlaNia.Core.Addons.All)
-    foreach (var row in addon.Rows)
-        Console.WriteLine($"  {row.Label}: {row.Value}" + (row.CanChange ? "" : $" (locked: {row.Reason})"));
+    {
+        Console.WriteLine($" {addon.Name}");
+        foreach (var row in addon.Rows) Console.WriteLine($"  {row.Label}: {row.Value}" + (row.CanChange ? "" : $" (locked: {row.Reason})"));
+    }
     var recycler = Recycling.Current;
     Console.WriteLine($"\nThe Recycle tab uses {recycler.GetType().FullName}" + (mode == "ui" ? "; cell (0,1) is locked." : "."));
     var recipes = new List<Recipe>();

@@ -141,13 +141,8 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-        {
-            Description = description;
-            AcceptableValues = acceptableValues;
-        }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

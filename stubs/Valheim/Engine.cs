@@ -130,8 +130,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {

@@ -132,7 +132,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Ammo, Trophy, Misc, Tool }
+        public enum ItemType { None, Material, OneHandedWeapon, Ammo, Trophy, Misc, Tool }
 
         public class SharedData
         {
