@@ -40,7 +40,7 @@ void Panel()
         var pair = gui.m_availableRecipes[i];
         pair.InterfaceElement.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Console.WriteLine($"  {pair.InterfaceElement.transform.Find("name").GetComponent<TMP_Text>().text} (quality {pair.ItemData.m_quality}, {pair.ItemData.m_stack}): "
-            + $"{gui.m_itemCraftType.text} {string.Join(", ", World.Rows())}; button \"{gui.m_craftButton.GetComponentInChildren<TMP_Text>(true).text}\""
+            + $"{gui.m_itemCraftType.text}: {string.Join(", ", World.Rows())}; button \"{gui.m_craftButton.GetComponentInChildren<TMP_Text>(true).text}\""
             + (gui.m_craftButton.interactable ? "" : " disabled"));
     }
     foreach (var item in new[] { World.ArrowStack, World.HammerHeld })
