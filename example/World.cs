@@ -65,7 +65,7 @@ public static class World
         ArrowStack = Put(Arrows, 3, 1);
         ArrowStack.m_stack = 45;
         Put(Wood, 4, 1).m_stack = 10;
-        while (inv.CanAddItem(Stone.gameObject, 50) && inv.GetAllItems().Count < 32) inv.AddItem(Stone.gameObject, 50);
+        while (inv.CanAddItem(Stone.gameObject, 50)) inv.AddItem(Stone.gameObject, 50);
 
         Gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
         return Player;
