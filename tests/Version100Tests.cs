@@ -56,7 +56,7 @@ public class Version100Tests : Host
     }
 
     [Fact]
-    public void RowsAreLockedWhileAnotherRecyclerIsLoadedOrTheServerForbids()
+    public void RowsAreLockedAndTheRecyclerIsOffWhileAnotherRecyclerIsLoadedOrTheServerForbids()
     {
         Start(typeof(Plugin));
         var other = Start(typeof(ValheimRecycle.Plugin));
@@ -65,6 +65,7 @@ public class Version100Tests : Host
 
         Assert.Equal("Valheim Recycle does the recycling", rows[0].Reason);
         Assert.False(rows[0].Set(0f));
+        Assert.Null(Recycling.Current);
 
         UnityEngine.Object.Destroy(other.gameObject);
         Assert.True(rows[0].CanChange);

@@ -13,12 +13,13 @@ namespace LanlaNia.Recycle
     public sealed class NativeRecycler : Recycler
     {
         /// <summary>
-        /// Needs both the player's Enabled setting and the server's permission; Config.Bind in
-        /// Awake sets On, and the null check covers reads before that.
+        /// Needs the player's Enabled setting and the server's permission, and stands back while
+        /// Valheim Recycle or Recycle N Reclaim is there; Config.Bind in Awake sets On, and the
+        /// null check covers reads before that.
         /// </summary>
         public override bool On
         {
-            get { return RecyclePlugin.On != null && RecyclePlugin.On.Value && Policy.CanRecycle; }
+            get { return RecyclePlugin.On != null && RecyclePlugin.On.Value && !LanlaNia.Mods.Recycle.On && !LanlaNia.Mods.Rnr.On && Policy.CanRecycle; }
         }
 
         /// <summary>
