@@ -56,11 +56,11 @@ namespace TalmeVik.Recycle
 
             Func<bool> active = () => Logic.On;
             Func<string> why = () => Logic.Why();
-            Func<string> server = () => Texts.T("Recycle.WhyServer");
+            Func<string> server = () => Rules.WhyServer();
             Func<bool> host = () => Rules.Hosting;
             Func<string> whyHost = () => Texts.T("Recycle.WhyHost");
             // Picks which reason a greyed-out switch shows. When the server forces or forbids a
-            // setting the server text is used, otherwise the general reason from Logic.
+            // setting the server's reason is used, otherwise the general reason from Logic.
             Func<bool, string> pick = (forced) => forced ? server() : why();
 
             var addon = LanlaNia.Core.Addons.Register("talmeVik.valheim.ui.recycle", "TalmeVik Recycle", null, null, null);
