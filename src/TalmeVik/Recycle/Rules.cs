@@ -244,7 +244,7 @@ internal static class Rules
         var net = ZNet.instance;
         if (!net || net.IsServer() || p == null) return;
         // Fields must be read in the same order Pack writes them.
-        if (p.ReadInt() < 1) return;
+        if (p.ReadInt() < Format) return;
         _rAllow = p.ReadBool();
         _rRate = Mathf.Clamp01(p.ReadSingle());
         _rOwn = p.ReadBool();
