@@ -64,19 +64,19 @@ internal static class Logic
             // keeps known recipes under.
             if (!player.IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name) && !Rules.AllowUnknown) continue;
 
-            var locked2 = Blocked(it, recipe, station);
+            var reason = Blocked(it, recipe, station);
             // A recipe that gives back nothing here is still listed, with the reason.
             Buffer.Clear();
             // Buffer is shared with Take, so it is cleared before every use.
             Gains(it, recipe, Buffer);
-            if (locked2 == null && Buffer.Count == 0)
-                locked2 = Batches(it, recipe) == 0
+            if (reason == null && Buffer.Count == 0)
+                reason = Batches(it, recipe) == 0
                     ? string.Format(Texts.T("Recycle.NeedStack"), recipe.m_amount)
                     : Texts.T("Recycle.Nothing");
             recipes.Add(recipe);
             items.Add(it);
-            can.Add(locked2 == null);
-            if (locked2 != null) why[it] = locked2;
+            can.Add(reason == null);
+            if (reason != null) why[it] = reason;
         }
     }
 
