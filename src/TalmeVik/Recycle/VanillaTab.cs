@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq.Expressions;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -54,17 +55,17 @@ namespace TalmeVik.Recycle
         /// </summary>
         static VanillaTab()
         {
-            var g = System.Linq.Expressions.Expression.Parameter(typeof(InventoryGui), "g");
-            var i = System.Linq.Expressions.Expression.Parameter(typeof(int), "i");
+            var g = Expression.Parameter(typeof(InventoryGui), "g");
+            var i = Expression.Parameter(typeof(int), "i");
 
-            var selected = System.Linq.Expressions.Expression.Field(g, AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe"));
-            var available = System.Linq.Expressions.Expression.Field(g, AccessTools.Field(typeof(InventoryGui), "m_availableRecipes"));
+            var selected = Expression.Field(g, AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe"));
+            var available = Expression.Field(g, AccessTools.Field(typeof(InventoryGui), "m_availableRecipes"));
 
-            SelItem = System.Linq.Expressions.Expression.Lambda<Func<InventoryGui, ItemDrop.ItemData>>(System.Linq.Expressions.Expression.Property(selected, "ItemData"), g).Compile();
-            SelRecipe = System.Linq.Expressions.Expression.Lambda<Func<InventoryGui, Recipe>>(System.Linq.Expressions.Expression.Property(selected, "Recipe"), g).Compile();
-            ListCount = System.Linq.Expressions.Expression.Lambda<Func<InventoryGui, int>>(System.Linq.Expressions.Expression.Property(available, "Count"), g).Compile();
-            ListItem = System.Linq.Expressions.Expression.Lambda<Func<InventoryGui, int, ItemDrop.ItemData>>(System.Linq.Expressions.Expression.Property(System.Linq.Expressions.Expression.Property(available, "Item", i), "ItemData"), g, i).Compile();
-            ListElement = System.Linq.Expressions.Expression.Lambda<Func<InventoryGui, int, GameObject>>(System.Linq.Expressions.Expression.Property(System.Linq.Expressions.Expression.Property(available, "Item", i), "InterfaceElement"), g, i).Compile();
+            SelItem = Expression.Lambda<Func<InventoryGui, ItemDrop.ItemData>>(Expression.Property(selected, "ItemData"), g).Compile();
+            SelRecipe = Expression.Lambda<Func<InventoryGui, Recipe>>(Expression.Property(selected, "Recipe"), g).Compile();
+            ListCount = Expression.Lambda<Func<InventoryGui, int>>(Expression.Property(available, "Count"), g).Compile();
+            ListItem = Expression.Lambda<Func<InventoryGui, int, ItemDrop.ItemData>>(Expression.Property(Expression.Property(available, "Item", i), "ItemData"), g, i).Compile();
+            ListElement = Expression.Lambda<Func<InventoryGui, int, GameObject>>(Expression.Property(Expression.Property(available, "Item", i), "InterfaceElement"), g, i).Compile();
         }
 
         public static bool Active => _active;
