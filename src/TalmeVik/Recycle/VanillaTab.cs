@@ -101,8 +101,7 @@ namespace TalmeVik.Recycle
             // A new click event replaces the copied one, so pressing the clone never runs the
             // upgrade tab's handler.
             _tab.onClick = new Button.ButtonClickedEvent();
-            var gui = __instance;
-            _tab.onClick.AddListener(() => Select(gui));
+            _tab.onClick.AddListener(() => Select(__instance));
 
             Label();
             clone.SetActive(false);
@@ -130,7 +129,7 @@ namespace TalmeVik.Recycle
             for (int i = 0; i < parent.childCount; i++)
             {
                 var child = parent.GetChild(i) as RectTransform;
-                if (!child || child == (RectTransform)mine || !child.gameObject.activeSelf) continue;
+                if (!child || child == mine || !child.gameObject.activeSelf) continue;
                 if (!child.GetComponent<Button>()) continue;
                 if (child.anchorMin != first.anchorMin) continue;
                 if (Mathf.Abs(child.anchoredPosition.y - first.anchoredPosition.y) >= first.rect.height) continue;
@@ -322,17 +321,15 @@ namespace TalmeVik.Recycle
             var player = Player.m_localPlayer;
             if (item == null || !recipe || !player || Why.ContainsKey(item)) return false;
 
-            var gui = __instance;
-
             // Items in row 0 of the inventory grid ask for confirmation first.
             if (item.m_gridPos.y == 0)
             {
                 string msg = string.Format(Texts.T("Recycle.Ask"), Localization.instance.Localize(item.m_shared.m_name));
-                UnifiedPopup.Push(new YesNoPopup(Texts.T("Recycle.AskTitle"), msg, () => { UnifiedPopup.Pop(); Do(gui, player, item, recipe); }, () => UnifiedPopup.Pop(), true, false));
+                UnifiedPopup.Push(new YesNoPopup(Texts.T("Recycle.AskTitle"), msg, () => { UnifiedPopup.Pop(); Do(__instance, player, item, recipe); }, () => UnifiedPopup.Pop(), true, false));
                 return false;
             }
 
-            Do(gui, player, item, recipe);
+            Do(__instance, player, item, recipe);
             return false;
         }
 
