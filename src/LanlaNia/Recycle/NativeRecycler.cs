@@ -51,7 +51,7 @@ namespace LanlaNia.Recycle
                 if ((RecyclePlugin.Station.Value || Policy.RecycleOwnStation) && recipe.m_craftingStation)
                 {
                     if (!at || at.m_name != recipe.m_craftingStation.m_name)
-                        reason = string.Format(LanlaNia.Core.Loc.T("Recycle.NeedStation"), Localization.instance.Localize(recipe.m_craftingStation.m_name));
+                        reason = string.Format(Loc.T("Recycle.NeedStation"), Localization.instance.Localize(recipe.m_craftingStation.m_name));
                 }
 
                 // Gains appends rather than replaces, so the shared buffer must be cleared before
@@ -61,7 +61,7 @@ namespace LanlaNia.Recycle
                 // A station reason takes precedence; otherwise an empty gain list means either too
                 // small a stack for one batch or a rate that rounds everything to zero.
                 if (reason == null && _scratch.Count == 0)
-                    reason = Batches(item, recipe) == 0 ? string.Format(LanlaNia.Core.Loc.T("Recycle.NeedStack"), recipe.m_amount) : LanlaNia.Core.Loc.T("Recycle.Nothing");
+                    reason = Batches(item, recipe) == 0 ? string.Format(Loc.T("Recycle.NeedStack"), recipe.m_amount) : Loc.T("Recycle.Nothing");
 
                 recipes.Add(recipe);
                 items.Add(item);

@@ -53,20 +53,20 @@ namespace LanlaNia.Recycle
             // Enabled switch.
             Func<string> why = delegate
             {
-                if (!free()) return string.Format(LanlaNia.Core.Loc.T("Recycle.WhyMod"), LanlaNia.Mods.Rnr.On ? "Recycle N Reclaim" : "Valheim Recycle");
-                if (!Policy.CanRecycle) return LanlaNia.Core.Loc.T("Recycle.WhyServer");
-                return string.Format(LanlaNia.Core.Loc.T("Recycle.WhyOn"), LanlaNia.Core.Loc.T("Recycle.Enabled"));
+                if (!free()) return string.Format(Loc.T("Recycle.WhyMod"), LanlaNia.Mods.Rnr.On ? "Recycle N Reclaim" : "Valheim Recycle");
+                if (!Policy.CanRecycle) return Loc.T("Recycle.WhyServer");
+                return string.Format(Loc.T("Recycle.WhyOn"), Loc.T("Recycle.Enabled"));
             };
 
-            Addons.Addon addon = LanlaNia.Core.Addons.Register(Guid, Name, null, null, null);
-            addon.Switch(delegate { return LanlaNia.Core.Loc.T("Recycle.Enabled"); }, On, free, why);
+            Addons.Addon addon = Addons.Register(Guid, Name, null, null, null);
+            addon.Switch(delegate { return Loc.T("Recycle.Enabled"); }, On, free, why);
             // The slider is bounded in the menu by the server maximum, while the stored value may
             // stay higher and is capped on use.
-            addon.Slider(delegate { return LanlaNia.Core.Loc.T("Recycle.Rate"); }, Rate, 0f, 1f, delegate(float v) { return Mathf.RoundToInt(v * 100f) + "%"; }, active, delegate { return Policy.MaxRecycleRate; }, why);
+            addon.Slider(delegate { return Loc.T("Recycle.Rate"); }, Rate, 0f, 1f, delegate(float v) { return Mathf.RoundToInt(v * 100f) + "%"; }, active, delegate { return Policy.MaxRecycleRate; }, why);
             // When the server enforces the own-station rule, the player switch is locked since it
             // cannot relax it.
-            addon.Switch(delegate { return LanlaNia.Core.Loc.T("Recycle.Station"); }, Station, delegate { return active() && !Policy.RecycleOwnStation; }, delegate { return Policy.RecycleOwnStation ? LanlaNia.Core.Loc.T("Recycle.WhyServer") : why(); });
-            addon.Switch(delegate { return LanlaNia.Core.Loc.T("Recycle.Unknown"); }, Unknown, delegate { return active() && Policy.CanRecycleUnknown; }, delegate { return Policy.CanRecycleUnknown ? why() : LanlaNia.Core.Loc.T("Recycle.WhyServer"); });
+            addon.Switch(delegate { return Loc.T("Recycle.Station"); }, Station, delegate { return active() && !Policy.RecycleOwnStation; }, delegate { return Policy.RecycleOwnStation ? Loc.T("Recycle.WhyServer") : why(); });
+            addon.Switch(delegate { return Loc.T("Recycle.Unknown"); }, Unknown, delegate { return active() && Policy.CanRecycleUnknown; }, delegate { return Policy.CanRecycleUnknown ? why() : Loc.T("Recycle.WhyServer"); });
         }
 
         /// <summary>
