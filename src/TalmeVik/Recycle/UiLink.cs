@@ -63,7 +63,7 @@ namespace TalmeVik.Recycle
             // setting the server's reason is used, otherwise the general reason from Logic.
             Func<bool, string> pick = (forced) => forced ? server() : why();
 
-            var addon = LanlaNia.Core.Addons.Register("talmeVik.valheim.ui.recycle", "TalmeVik Recycle", null, null, null);
+            var addon = LanlaNia.Core.Addons.Register(RecyclePlugin.Guid, RecyclePlugin.Name, null, null, null);
 
             // The main switch is editable only when Logic reports it free and the server allows
             // recycling.
